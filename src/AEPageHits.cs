@@ -10,7 +10,6 @@ using System.Security.Permissions;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.WebControls;
 
 namespace AEPageHitsWebpart {
 	public class AEPageHits : System.Web.UI.WebControls.WebParts.WebPart {
