@@ -288,7 +288,7 @@ showLikes = true;
 											hitCount++;             // increment hits
 											if (_HitsToday) {
 												if (trace) dmp += "<li>ResetDate=" + _ResetDate.ToString();
-												if (_ResetDate < DateTime.Today) {
+												if (resetting || _ResetDate < DateTime.Today) {
 													hitCount = 1;
 													ResetDate = DateTime.Today;
 													SetPersonalizationDirty();
