@@ -52,5 +52,8 @@ public class ExampleSite : IDisposable {
 		return before;
 	}
 
-	public void Dispose() => server.Kill(true);
+	public void Dispose() {
+		Process.Start("kill", server.Id.ToString()).WaitForExit();
+		server.WaitForExit();
+	}
 }
