@@ -18,9 +18,11 @@ void Application_Start() {
 		new SPField("Notes", "Notes", SPFieldType.Text, true),
 		new SPField("LikesCount", "Number of Likes", SPFieldType.Number), new SPField("LikedBy", "Liked By", SPFieldType.User));
 	pages.Items["/Pages/Home.aspx"] = new Hashtable {
-		{ "ID", 1 }, { "Title", "Home" }, { "PageHits", 12 }, { "Category", "3;#News" }, { "Author", "1;#Ann Lee" }, { "Editor", "2;#Bob Ray" },
+		{ "ID", 1 }, { "Title", "Home & FAQ" }, { "PageHits", 12 }, { "Audit", "r&d," }, { "Category", "3;#News" }, { "Author", "1;#Ann Lee" }, { "Editor", "2;#Bob Ray" },
 		{ "Created", DateTime.Today.AddDays(-70) }, { "Modified", DateTime.Today.AddDays(-3) }, { "Notes", "hidden" },
 		{ "LikesCount", 1 }, { "LikedBy", "2;#Bob Ray" } };
+	pages.Items["/Pages/Board.aspx"] = new Hashtable { { "ID", 2 }, { "Title", "Board minutes" }, { "PageHits", 5 },
+		{ "Created", DateTime.Today.AddDays(-7) }, { "Modified", DateTime.Today.AddDays(-7) }, { "Viewers", new[] { 2 } } };
 	SPWeb.Lists.Add(pages);
 
 	var documents = new SPList("Documents", new SPField("Title", "Title", SPFieldType.Text));

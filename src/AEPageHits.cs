@@ -148,7 +148,7 @@ namespace AEPageHitsWebpart {
 			dmp += "<li>SP Version=" + SPVersion + "|Build=" + spBuild;
 			template = _Template;
 			if (HttpContext.Current.Request.QueryString["template"] != null)
-				template = HttpContext.Current.Request.QueryString["template"];
+				template = HttpUtility.HtmlEncode(HttpContext.Current.Request.QueryString["template"]);
 			if (SPVersion >= 15 && template.Contains("{likes}")) {
 showLikes = true;
 				string Key = "/_layouts/15/images/AEPageHitsWebpart/AELikes.js";
@@ -252,8 +252,12 @@ showLikes = true;
 						string siteUrl = SPContext.Current.Site.Url;
 						string webUrl = SPContext.Current.Web.Url;
 						string listItemUrl = SPContext.Current.ListItemServerRelativeUrl;
-						if (HttpContext.Current.Request.QueryString["listurl"] != null)
+						if (HttpContext.Current.Request.QueryString["listurl"] != null) {
 							listItemUrl = HttpContext.Current.Request.QueryString["listurl"];
+							SPListItem listItem = SPContext.Current.Web.GetListItem(listItemUrl);
+							if (listItem != null && !listItem.DoesUserHavePermissions(SPBasePermissions.ViewListItems))
+								throw new UnauthorizedAccessException();
+						}
 						string pageUrl = HttpContext.Current.Request.Url.AbsolutePath;
 						int currentUser = 0;
 						if (showLikes) {
@@ -279,7 +283,7 @@ showLikes = true;
 											// ******************************************************************
 											var key = "AEPageHits" + pageUrl;
 											if (isSPFx) key = "AEPageHits" + HttpContext.Current.Request.QueryString["ifr"];
-											if (trace) dmp += "<li>Key=" + key;
+											if (trace) dmp += "<li>Key=" + HttpUtility.HtmlEncode(key);
 											if (web.AllProperties.ContainsKey(key)) {
 												string strHits = web.AllProperties[key].ToString();
 												if (trace) dmp += "<li>Hits=" + strHits;
@@ -364,7 +368,7 @@ showLikes = true;
 														if (item["Audit"] != null) {
 															audit = item["Audit"].ToString();
 														}
-														if (trace) dmp += "<li>Audit=" + audit;
+														if (trace) dmp += "<li>Audit=" + HttpUtility.HtmlEncode(audit);
 														SPUser user = SPContext.Current.Web.CurrentUser;
 														string userName = user.LoginName;
 														if (trace) dmp += "<br>Login Name=" + userName;
@@ -448,6 +452,7 @@ showLikes = true;
 																			int n = value.IndexOf(";#");
 																			value = value.Substring(n + 2);
 																		}
+																		value = HttpUtility.HtmlEncode(value);
 																		if (trace) dmp += "<font color=lime >" + value + "</font>";
 																	}
 																	if (!String.IsNullOrEmpty(fieldOption)) {
@@ -572,9 +577,10 @@ showLikes = true;
 					if (HttpContext.Current.Request.QueryString["style"] != null) {
 						string style = HttpContext.Current.Request.QueryString["style"];
 						if (style.Contains("background")) style = "color:white;" + style;
+						style = style.Replace("<", "\\3c ");	// CSS escape: the value stays inside the style element
 						writer.Write("<style>#MyWebpart " + "{padding:8px;" + style + "}" + "</style>");
 					}
-					var ifid = HttpContext.Current.Request.QueryString["ifr"];
+					var ifid = HttpUtility.JavaScriptStringEncode(HttpContext.Current.Request.QueryString["ifr"]);
 					string script1 = "<script type=\"text/javascript\">\n";
 					script1 += "window.onload=function() " + "{" + "window.parent.document.getElementById('AEIF_" + ifid + "').height=document.getElementById('" + this.ClientID + "').scrollHeight + 10" + "};\n";
 					if (HttpContext.Current.Request.QueryString["hidetitle"] == "1") {

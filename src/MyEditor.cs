@@ -7,8 +7,12 @@ namespace AEPageHitsWebpart
 {
     public class MyEditor : EditorPart
     {
-        // Keep track of reset button state
-        private bool wasReset = false;
+        // Keep track of reset button state in view state, from the click's postback to Apply or OK
+        private bool wasReset
+        {
+            get { return ViewState["wasReset"] is bool reset && reset; }
+            set { ViewState["wasReset"] = value; }
+        }
 
         // Resets the current page's hit counter to zero
         void resetSubmit_Click(object sender, EventArgs e)
@@ -70,6 +74,7 @@ namespace AEPageHitsWebpart
             {
                 // reset the "since date":
                 ((AEPageHits)WebPartToEdit).SinceDate = DateTime.Now;
+                this.wasReset = false;
             }
 
             // Always reports success; nothing here can fail validation.

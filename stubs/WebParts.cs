@@ -80,7 +80,7 @@ namespace System.Web.UI.WebControls.WebParts {
 	}
 
 	// The tool pane: in edit mode, the editor parts of the page's web part, a field for each browsable property
-	// and an Apply button; a postback writes the fields back, applies the editor parts and saves the part.
+	// and an Apply button, which writes the fields back, applies the editor parts and saves the part.
 	public class EditorZone : Panel {
 		protected override void OnInit(EventArgs e) {
 			base.OnInit(e);
@@ -102,15 +102,15 @@ namespace System.Web.UI.WebControls.WebParts {
 				Controls.Add(field);
 				fields[property] = field;
 			}
-			Controls.Add(new Button { ID = "Apply", Text = "Apply" });
+			var apply = new Button { ID = "Apply", Text = "Apply" };
+			Controls.Add(apply);
 			Action showPart = delegate {
 				foreach (var field in fields)
 					if (field.Value is CheckBox box) box.Checked = (bool)field.Key.GetValue(part);
 					else ((TextBox)field.Value).Text = Convert.ToString(field.Key.GetValue(part));
 			};
 			showPart();
-			Page.LoadComplete += delegate {
-				if (!Page.IsPostBack) return;
+			apply.Click += delegate {
 				foreach (var field in fields)
 					field.Key.SetValue(part, field.Value is CheckBox box ? box.Checked : Convert.ChangeType(((TextBox)field.Value).Text, field.Key.PropertyType));
 				foreach (EditorPart editorPart in editorParts) editorPart.ApplyChanges();

@@ -24,7 +24,7 @@ public class JobTests : IClassFixture<ExampleSite> {
 		string first = site.Get("/Pages/Home.aspx"), page = site.Get("/Pages/Home.aspx");
 		Assert.Equal(Hits(first) + 1, Hits(page));
 		string created = DateTime.Today.AddDays(-70).ToString("yyyy-MM-dd");
-		Assert.Contains("<h2>Home</h2>", page);
+		Assert.Contains("<h2>Home &amp; FAQ</h2>", page); // field values are text, not markup
 		Assert.Contains($"Category: News.\n Created {created} (70 days ago) by Ann Lee, modified 3 days ago by Bob Ray.", page);
 		Assert.Contains("Author: <a title='send mail..' style='color:inherit' href='mailto:ann@contoso.example'>Ann Lee</a>", page);
 		Assert.Contains("Editor: <a title='send mail..' style='color:inherit' href='mailto:bob@contoso.example'>Bob Ray</a>", page);
@@ -34,6 +34,7 @@ public class JobTests : IClassFixture<ExampleSite> {
 		Assert.Contains("ann,", audit);
 		Assert.Equal(Regex.Match(first, "Audit: (.*) Notes").Groups[1].Value, audit);
 		Assert.Contains("please add a 'PageHits' column to the <b>Documents</b> page library", site.Get("/Default.aspx?listurl=/Documents/Note.aspx"));
+		Assert.DoesNotContain("Board minutes", site.Get("/Default.aspx?listurl=/Pages/Board.aspx&template={Title}")); // Ann may not view it
 	}
 
 	[Fact]
@@ -77,7 +78,8 @@ public class JobTests : IClassFixture<ExampleSite> {
 		Assert.Contains("Reset Counter", edit);
 		Assert.Equal(hits + 1, Hits(site.Get("/Pages/Home.aspx")));
 		var form = ExampleSite.Form(edit);
-		site.PostBack("/Pages/Home.aspx?DisplayMode=Edit", form, ("__EVENTTARGET", "ctl00$AEResetHitCounter"));
+		string reset = site.PostBack("/Pages/Home.aspx?DisplayMode=Edit", form, ("__EVENTTARGET", "ctl00$AEResetHitCounter"));
+		site.PostBack("/Pages/Home.aspx?DisplayMode=Edit", ExampleSite.Form(reset), ("ctl00$Apply", "Apply"));
 		try {
 			Assert.Contains($"Page Hits: 1 since {DateTime.Today.ToString("d", us)},", site.Get("/Pages/Home.aspx"));
 		} finally {
@@ -95,6 +97,7 @@ public class JobTests : IClassFixture<ExampleSite> {
 			Assert.InRange(double.Parse(numbers[3].Value, us), perDay - 0.006, perDay + 0.006);
 			Assert.Contains("margin-left:2px} .hits{color:red}", page); // after the part's own style
 			Assert.Contains("<br>Account=i:0#.w|contoso\\ann", page);
+			Assert.Contains("<li>Audit=r&amp;d,", page);
 		} finally {
 			site.Apply("/Pages/Home.aspx", before);
 		}
@@ -104,6 +107,7 @@ public class JobTests : IClassFixture<ExampleSite> {
 	[Fact]
 	public void QueryChoosesTemplateAndTrace() {
 		Assert.Matches(@"Seen \d+ times since 1/1/0001", site.Get("/Default.aspx?template=Seen {hits} times since {since}"));
+		Assert.Matches(@"&lt;b&gt;\d+&lt;/b&gt;", site.Get("/Default.aspx?template=<b>{hits}</b>"));
 		Assert.Contains("<li>Key=AEPageHits/Default.aspx", site.Get("/Default.aspx?aetrace=1"));
 	}
 
@@ -117,6 +121,10 @@ public class JobTests : IClassFixture<ExampleSite> {
 		Assert.Contains("getElementById('AEIF_7').height=document.getElementById('ctl00_Main_Hits').scrollHeight", page);
 		foreach (string hidden in new[] { "[class^=pageTitle]", "[class^=feedback]", "'O365_MainLink_Settings'", "'o365cs-nav-topItem'" })
 			Assert.Contains(hidden, page);
+		page = site.Get("/Default.aspx?ifr=news'1&style=</style>&aetrace=1");
+		Assert.Contains("getElementById('AEIF_news\\u00271')", page);
+		Assert.Contains("<li>Key=AEPageHitsnews&#39;1", page);
+		Assert.Contains("<style>#MyWebpart {padding:8px;\\3c /style>}</style>", page);
 	}
 
 	[Fact]

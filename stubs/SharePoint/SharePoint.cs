@@ -102,6 +102,8 @@ namespace Microsoft.SharePoint {
 
 	public enum SPFieldType { Text, Number, DateTime, User, Lookup }
 
+	public enum SPBasePermissions { ViewListItems = 1 }
+
 	public class SPField {
 		public SPField(string internalName, string title, SPFieldType type, bool hidden = false) { InternalName = internalName; Title = title; Type = type; Hidden = hidden; }
 		public string InternalName { get; }
@@ -142,6 +144,10 @@ namespace Microsoft.SharePoint {
 		}
 
 		string InternalName(string name) => ParentList.Fields.FirstOrDefault(field => field.Title == name)?.InternalName ?? name;
+
+		// an item with unique permissions holds the IDs of the users who may view it under "Viewers", outside its fields
+		public bool DoesUserHavePermissions(SPBasePermissions permissionMask) =>
+			!(values["Viewers"] is int[] viewers) || viewers.Contains(SPWeb.SignedInUser.ID);
 
 		public void SystemUpdate(bool incrementListItemVersion) {
 			lock (stored) foreach (DictionaryEntry entry in values) stored[entry.Key] = entry.Value;
