@@ -131,9 +131,7 @@ namespace AEPageHitsWebpart {
 			edtWP1.ID = this.ID + "_editorPart1";
 			editorParts.Add(edtWP1);
 
-			EditorPartCollection coll = new EditorPartCollection((System.Collections.ICollection)editorParts);
-
-			return coll;
+			return new EditorPartCollection(editorParts);
 		}
 
 		protected override void CreateChildControls() {
@@ -352,8 +350,7 @@ showLikes = true;
 
 														// calc Page Age
 														SPTimeZone timeZone = SPContext.Current.Site.RootWeb.RegionalSettings.TimeZone;
-														DateTime now = DateTime.Now;
-														DateTime timeUtc = now.ToUniversalTime();
+														DateTime timeUtc = DateTime.Now.ToUniversalTime();
 														DateTime twNow = timeZone.UTCToLocalTime(timeUtc);
 														TimeSpan pageAge = twNow - created;
 														pageDays = pageAge.Days;
@@ -548,9 +545,9 @@ showLikes = true;
 				lit += template.Replace("{hits}", string.Format("{0:N0}", hitCount));
 				if (pageDays != 0) {
 					lit = lit.Replace("{pageage}", pageDays.ToString());
-					float days = (float)pageDays;
+					float days = pageDays;
 					if (daysPerWeek != 7) days = (days * daysPerWeek)/7f;
-					lit = lit.Replace("{hitsperday}", string.Format("{0:N2}",(float)hitCount/days));
+					lit = lit.Replace("{hitsperday}", string.Format("{0:N2}",hitCount/days));
 				} else {
 					lit = lit.Replace("{hitsperday}", hitCount.ToString());
 				}
